@@ -29,7 +29,7 @@ namespace PhysicsCastleBuilderHost
             ground.name = "MapGround";
             ground.layer = 8;
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
-            ground.transform.localScale = new Vector3(400f, 1f, 400f);
+            ground.transform.localScale = new Vector3(100f, 1f, 100f);
 
             GameObject cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
             cameraObject.AddComponent<Camera>();
@@ -194,7 +194,7 @@ namespace PhysicsCastleBuilderHost
             }
 
             Console.WriteLine("fragments: " + Object.FindObjectsOfType<BrickDebris>().Length);
-            foreach (Transform part in Object.FindObjectsOfType<Transform>().Where(t => t.name.Contains("Flag")))
+            foreach (Transform part in Object.FindObjectsOfType<Transform>().Where(t => t.name.Contains("Flag") && t.GetComponent<BuilderStructure>() == null))
             {
                 Rigidbody body = part.GetComponent<Rigidbody>();
                 Console.WriteLine("flag part " + part.name + (body != null ? " kinematic=" + body.isKinematic : string.Empty) +

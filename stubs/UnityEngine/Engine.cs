@@ -53,6 +53,7 @@ namespace UnityEngine
             coroutines.Clear();
             pendingDestroys.Clear();
             touchingPairs.Clear();
+            GUI.drawn.Clear();
             HeldKeys.Clear();
             PressedKeys.Clear();
             PressedMouseButton = -1;
