@@ -106,7 +106,7 @@ namespace UnityEngine
 
         private static MonoBehaviour[] ActiveBehaviours()
         {
-            return behaviours.Where(b => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy).ToArray();
+            return behaviours.Where(b => !b.destroyed && b.enabled).ToArray();
         }
 
         internal static void Register(Component component)
@@ -120,10 +120,9 @@ namespace UnityEngine
             }
         }
 
-        internal static T[] AllComponents<T>(bool includeInactive)
+        internal static T[] AllComponents<T>()
         {
-            return gameObjects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
-                .SelectMany(g => g.GetComponents<T>()).ToArray();
+            return gameObjects.SelectMany(g => g.GetComponents<T>()).ToArray();
         }
 
         /// <summary>Calls a message method found by name, private ones included, and logs what it throws.</summary>
@@ -236,7 +235,7 @@ namespace UnityEngine
             HashSet<long> touching = new HashSet<long>();
             foreach (Rigidbody body in bodies.ToArray())
             {
-                if (body.destroyed || body.isKinematic || !body.gameObject.activeInHierarchy) continue;
+                if (body.destroyed || body.isKinematic) continue;
                 if (body.useGravity) body.velocity += new Vector3(0f, -9.81f, 0f) * step;
                 Vector3 move = body.velocity * step;
                 if (move.sqrMagnitude < 1e-12f) continue;
@@ -386,7 +385,7 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
-            return Engine.AllComponents<T>(true);
+            return Engine.AllComponents<T>();
         }
     }
 

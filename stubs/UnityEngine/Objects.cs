@@ -49,7 +49,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            return Engine.AllComponents<T>(false);
+            return Engine.AllComponents<T>();
         }
 
         // A destroyed object compares equal to null, as the engine's objects do.
@@ -87,7 +87,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        private bool activeSelf = true;
 
         public GameObject() : this("New Game Object")
         {
@@ -107,14 +106,10 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; }
 
+        /// <summary>Nothing deactivates objects in the stand-in, so every object is active.</summary>
         public bool activeInHierarchy
         {
-            get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
-        }
-
-        public void SetActive(bool value)
-        {
-            activeSelf = value;
+            get { return true; }
         }
 
         public T AddComponent<T>() where T : Component
@@ -151,17 +146,10 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
-            List<T> found = new List<T>();
-            CollectChildren(this, includeInactive, found);
+            List<T> found = new List<T>(GetComponents<T>());
+            foreach (Transform child in transform.children)
+                found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
             return found.ToArray();
-        }
-
-        private static void CollectChildren<T>(GameObject gameObject, bool includeInactive, List<T> found)
-        {
-            if (!includeInactive && !gameObject.activeInHierarchy) return;
-            found.AddRange(gameObject.GetComponents<T>());
-            foreach (Transform child in gameObject.transform.children.ToArray())
-                CollectChildren(child.gameObject, includeInactive, found);
         }
 
         /// <summary>
@@ -256,11 +244,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (point - position);
             Vector3 scale = lossyScale;
             return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
-        }
-
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)

@@ -241,7 +241,7 @@ namespace UnityEngine
 
         private static bool Queryable(Collider collider, int layerMask, QueryTriggerInteraction triggers)
         {
-            return collider.enabled && !collider.destroyed && collider.gameObject.activeInHierarchy &&
+            return collider.enabled && !collider.destroyed &&
                 (layerMask & (1 << collider.gameObject.layer)) != 0 &&
                 !(collider.isTrigger && triggers == QueryTriggerInteraction.Ignore);
         }

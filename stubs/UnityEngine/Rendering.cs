@@ -60,10 +60,8 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
 
-        public Shader shader { get; private set; }
         public int renderQueue { get; set; }
 
         public Color color
