@@ -22,7 +22,7 @@ namespace UnityEngine
     public static class Engine
     {
         public const float FrameSeconds = 1f / 60f;
-        public const float FixedStepSeconds = 1f / 50f;
+        private const float FixedStepSeconds = 1f / 50f;
 
         public static readonly string[] LayerNames = new string[32];
         public static readonly HashSet<KeyCode> HeldKeys = new HashSet<KeyCode>();
@@ -304,7 +304,7 @@ namespace UnityEngine
     /// <summary>A perspective camera with a vertical field of view, looking along its local +z.</summary>
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
+        private const float fieldOfView = 60f;
 
         public static Camera main
         {

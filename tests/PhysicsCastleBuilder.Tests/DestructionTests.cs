@@ -131,7 +131,7 @@ namespace PhysicsCastleBuilder.Tests
                 Assert.Contains("Flag support brick was removed; flag assembly released to gravity.", game.Do("aim -5 0.25 -0.25", "key X", "wait 0.1"));
                 Rigidbody[] lowerPoles = Object.FindObjectsOfType<Rigidbody>().Where(b => b.name == "PhysicsCastle_FlagPole_Lower").ToArray();
                 Assert.All(lowerPoles, pole => Assert.False(pole.isKinematic));
-                Assert.Single(lowerPoles.Where(pole => pole.GetComponent<FixedJoint>() != null));
+                Assert.Single(lowerPoles, pole => pole.GetComponent<FixedJoint>() != null);
                 Assert.Equal(5f, lowerPoles.Single(pole => pole.GetComponent<FixedJoint>() != null).transform.position.x, 3);
 
                 Mesh cloth = Object.FindObjectsOfType<WavingTeamFlag>().First().GetComponent<MeshFilter>().sharedMesh;
