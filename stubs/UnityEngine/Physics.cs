@@ -87,12 +87,14 @@ namespace UnityEngine
                 Vector3 ax = rotation * new Vector3(half.x, 0f, 0f);
                 Vector3 ay = rotation * new Vector3(0f, half.y, 0f);
                 Vector3 az = rotation * new Vector3(0f, 0f, half.z);
-                Bounds result = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                result.extents = new Vector3(
-                    Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
-                    Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
-                    Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
-                return result;
+                return new Bounds
+                {
+                    center = transform.TransformPoint(center),
+                    extents = new Vector3(
+                        Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
+                        Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
+                        Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z))
+                };
             }
         }
 
