@@ -23,6 +23,23 @@ namespace PhysicsCastleBuilder
         /// </summary>
         [JsonProperty(Required = Required.Always)]
         public PhysicsCastleBrickSaveData[] bricks;
+
+        /// <summary>
+        /// Optional, so a save without flags still loads.
+        /// </summary>
+        public PhysicsCastleFlagSaveData[] flags;
+    }
+
+    /// <summary>
+    /// position and rotation are the placement origin and rotation BuildFlag takes; isBlue reads
+    /// as false (Red) when absent.
+    /// </summary>
+    [System.Serializable]
+    public sealed class PhysicsCastleFlagSaveData
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+        public bool isBlue;
     }
 
     /// <summary>

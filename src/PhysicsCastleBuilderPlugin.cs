@@ -1744,7 +1744,8 @@ namespace PhysicsCastleBuilder
         /// <summary>
         /// The ray starts 0.18 above the pole foot and reaches 0.5 below it. Only faces with
         /// normal.y of 0.55 or more count. Non-brick hits are skipped rather than stopping the
-        /// search.
+        /// search, and so are bricks no longer registered, which a load's ClearStructures leaves
+        /// in place until the frame ends.
         /// </summary>
         private BuilderBrick FindFlagSupportBrick(Vector3 poleFootPosition)
         {
@@ -1769,7 +1770,7 @@ namespace PhysicsCastleBuilder
                 if (hits[i].normal.y < 0.55f) continue;
 
                 BuilderBrick brick = collider.GetComponentInParent<BuilderBrick>();
-                if (brick != null && brick.GetComponent<Rigidbody>() != null)
+                if (brick != null && brick.GetComponent<Rigidbody>() != null && bricks.Contains(brick))
                     return brick;
             }
 
@@ -3188,7 +3189,21 @@ namespace PhysicsCastleBuilder
                     return;
                 }
 
-                string serialized = SerializeStructureSave(saveRecords);
+                // Each flag whose cloth still hangs from its upper pole is recorded from its root,
+                // two parents above the cloth. A flag whose upper pole broke away is not saved.
+                List<PhysicsCastleFlagSaveData> flagRecords = new List<PhysicsCastleFlagSaveData>();
+                WavingTeamFlag[] flagCloths = buildRoot.GetComponentsInChildren<WavingTeamFlag>(true);
+                for (int i = 0; i < flagCloths.Length; i++)
+                {
+                    Transform flagRoot = flagCloths[i].transform.parent.parent;
+                    PhysicsCastleFlagSaveData flagRecord = new PhysicsCastleFlagSaveData();
+                    flagRecord.position = flagRoot.position + flagRoot.rotation * Vector3.up * BrickHeight * 0.50f;
+                    flagRecord.rotation = flagRoot.rotation;
+                    flagRecord.isBlue = flagCloths[i].name.Contains("Blue");
+                    flagRecords.Add(flagRecord);
+                }
+
+                string serialized = SerializeStructureSave(saveRecords, flagRecords);
                 List<PhysicsCastleBrickSaveData> inMemoryVerification;
                 int inMemoryHeader;
                 // Both the parsed list length and the brickCount header must equal the number of
@@ -3340,6 +3355,8 @@ namespace PhysicsCastleBuilder
                 }
 
                 Logger.LogInfo("Loading " + brickLimit + " saved bricks from " + SavePath + " (file bytes=" + json.Length + ").");
+                PhysicsCastleFlagSaveData[] flagSaves =
+                    JsonConvert.DeserializeObject<PhysicsCastleStructureSaveData>(json, StructureJsonSettings).flags;
                 // Debris and explosion bookkeeping are reset before the structures are cleared, so
                 // no fragment or debounce token from the previous layout survives into the loaded
                 // one.
@@ -3390,6 +3407,19 @@ namespace PhysicsCastleBuilder
                 // One sync after all bricks exist, so each structure's first support check sees
                 // every loaded collider.
                 Physics.SyncTransforms();
+
+                // Flags come back once every brick exists, so each finds its support brick again,
+                // and each in its own structure as when it was placed. The chosen colour is kept.
+                FlagTeamMode selectedFlagTeamMode = flagTeamMode;
+                for (int flagIndex = 0; flagSaves != null && flagIndex < flagSaves.Length; flagIndex++)
+                {
+                    if (flagSaves[flagIndex] == null) continue;
+                    flagTeamMode = flagSaves[flagIndex].isBlue ? FlagTeamMode.Blue : FlagTeamMode.Red;
+                    BeginStructure("Loaded_Flag");
+                    BuildFlag(flagSaves[flagIndex].position, flagSaves[flagIndex].rotation);
+                    EndStructure();
+                }
+                flagTeamMode = selectedFlagTeamMode;
 
                 // Each loaded structure is checked once after all of its bricks
                 // exist.
@@ -3460,7 +3490,7 @@ namespace PhysicsCastleBuilder
         /// of producing a file that load would later refuse. The header brickCount always equals
         /// the array length.
         /// </summary>
-        private static string SerializeStructureSave(List<PhysicsCastleBrickSaveData> records)
+        private static string SerializeStructureSave(List<PhysicsCastleBrickSaveData> records, List<PhysicsCastleFlagSaveData> flagRecords)
         {
             if (records == null) throw new ArgumentNullException("records");
             for (int recordIndex = 0; recordIndex < records.Count; recordIndex++)
@@ -3475,6 +3505,7 @@ namespace PhysicsCastleBuilder
             saveData.dataVersion = 1;
             saveData.brickCount = records.Count;
             saveData.bricks = records.ToArray();
+            saveData.flags = flagRecords.ToArray();
             return JsonConvert.SerializeObject(saveData, Formatting.None, StructureJsonSettings);
         }
 

@@ -45,6 +45,12 @@ namespace PhysicsCastleBuilder.Tests
 
                 game.Do("key Delete", "restart", "wait 1.6");
                 Assert.StartsWith("PhysicsCastle_Loaded_0_3: 160 bricks, 0 dynamic", game.Structures().Single());
+
+                // A flag comes back in its colour, joined to its restored brick.
+                game.Do("key F7", "key F11", "aim 0 4 0", "click 2", "battle", "wait 0.5", "reset", "wait 2");
+                string restored = game.Do("look");
+                Assert.Contains("flag part PhysicsCastle_BlankWavingBlueFlag at (0.06, 6.28", restored);
+                Assert.Contains("flag part PhysicsCastle_FlagPole_Lower kinematic=True at (0.00, 4.67", restored);
             }
         }
 

@@ -75,7 +75,7 @@ namespace PhysicsCastleBuilder.Tests
                 Assert.Contains("Save file is invalid", Refused(game, valid.Replace("\"z\":0.5}", "\"z\":0.0001}")));
                 string three = valid.Replace("\"brickCount\":1", "\"brickCount\":0");
                 int start = three.IndexOf("{\"position\"");
-                string record = three.Substring(start, three.LastIndexOf(']') - start);
+                string record = three.Substring(start, three.IndexOf(']') - start);
                 Assert.Contains("Save exceeds brick limit; existing structures were kept", Refused(game, three.Replace(record, record + "," + record + "," + record)));
                 Assert.Contains("Save count mismatch; existing structures were kept", Refused(game, valid.Replace("\"brickCount\":1", "\"brickCount\":2")));
             }
