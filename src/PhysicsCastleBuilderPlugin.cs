@@ -145,7 +145,7 @@ namespace PhysicsCastleBuilder
         /// Also used for the pointer hit test, so clicks over the window never place construction.
         /// The coordinates are IMGUI, with the origin at the top-left.
         /// </summary>
-        private Rect windowRect = new Rect(12f, 12f, 470f, 444f);
+        private Rect windowRect = new Rect(12f, 12f, UiWidth, UiHeight);
         private readonly List<Material> flagMaterials = new List<Material>();
 
         /// <summary>
@@ -3688,7 +3688,7 @@ namespace PhysicsCastleBuilder
             if (GUI.Button(new Rect(102f, firstButtonY, buttonWidth, 28f), "Wall (F2)")) SelectTool(BuildTool.Wall);
             if (GUI.Button(new Rect(192f, firstButtonY, buttonWidth, 28f), "Tower (F3)")) SelectTool(BuildTool.Tower);
             if (GUI.Button(new Rect(282f, firstButtonY, buttonWidth, 28f), "Platform (F4)")) SelectTool(BuildTool.Platform);
-            if (GUI.Button(new Rect(372f, firstButtonY, 84f, 28f), "Stairs (F5)")) SelectTool(BuildTool.Stairs);
+            if (GUI.Button(new Rect(372f, firstButtonY, buttonWidth, 28f), "Stairs (F5)")) SelectTool(BuildTool.Stairs);
             if (GUI.Button(new Rect(12f, 110f, 150f, 28f), "Archer Stand (F6)")) SelectTool(BuildTool.RaisedDeck);
             if (GUI.Button(new Rect(174f, 110f, 110f, 28f), "Flag (F7)")) SelectTool(BuildTool.Flag);
             GUI.Label(new Rect(294f, 108f, 56f, 28f), "Flag:");
