@@ -1537,9 +1537,9 @@ namespace PhysicsCastleBuilder
             // Bricks are turned 90 degrees relative to the construction
             // direction so their long side runs along the support walls.
             Quaternion deckOrientation = rotation * Quaternion.Euler(0f, 90f, 0f);
-            Vector3 rightWallOrigin = origin + rotation *
-                new Vector3(-2.5f, 0f, 0f);
             Vector3 leftWallOrigin = origin + rotation *
+                new Vector3(-2.5f, 0f, 0f);
+            Vector3 rightWallOrigin = origin + rotation *
                 new Vector3(2.5f, 0f, 0f);
             Vector3 bridgeForward = rotation * Vector3.forward;
             // 3.5 above the origin is the floor course centre: 7 courses × 0.5.
@@ -1547,7 +1547,7 @@ namespace PhysicsCastleBuilder
             if (activeStructure != null)
             {
                 activeStructure.ConfigureRaisedDeckBridgeSupport(
-                    rightWallOrigin, leftWallOrigin, bridgeForward, bridgeCenterY);
+                    leftWallOrigin, rightWallOrigin, bridgeForward, bridgeCenterY);
             }
 
             float[] lateralLines = { -2.5f, 2.5f };
