@@ -2739,7 +2739,7 @@ namespace PhysicsCastleBuilder
         {
             if (brick == null || collision == null || collision.collider == null) return;
 
-            float systemSpeed = collision.relativeVelocity.magnitude;
+            float impactSpeed = collision.relativeVelocity.magnitude;
             Vector3 contactPoint = brick.transform.position;
             if (collision.contacts != null && collision.contacts.Length > 0)
                 contactPoint = collision.contacts[0].point;
@@ -2750,21 +2750,18 @@ namespace PhysicsCastleBuilder
             // and arbitrary dynamic crates do not trigger this path.
             if (IsLikelyExplosiveProjectile(collision.collider))
             {
-                ApplyExplosiveBreach(brick, collision.collider, systemSpeed, contactPoint);
+                ApplyExplosiveBreach(brick, collision.collider, impactSpeed, contactPoint);
                 return;
             }
 
-            if (systemSpeed >= 2.5f && IsLikelySiegeProjectile(collision.collider, systemSpeed))
+            if (impactSpeed >= 2.5f && IsLikelySiegeProjectile(collision.collider, impactSpeed))
             {
-                ApplyProjectileBreach(brick, systemSpeed, contactPoint);
+                ApplyProjectileBreach(brick, impactSpeed, contactPoint);
                 return;
             }
 
             // A released brick that hits a static, non-brick surface hard
             // enough fractures.
-            Vector3 impactPoint = brick.transform.position;
-            if (collision.contacts != null && collision.contacts.Length > 0)
-                impactPoint = collision.contacts[0].point;
             BuilderBrick struckBrick = collision.collider.GetComponentInParent<BuilderBrick>();
             Rigidbody otherBody = collision.collider.attachedRigidbody;
             bool isStaticSurface = otherBody == null || otherBody.isKinematic;
@@ -2774,23 +2771,23 @@ namespace PhysicsCastleBuilder
             // builder brick, the other body is static or kinematic, and it is not a unit.
             // Brick-on-brick contacts never fracture here.
             if (brick.IsDynamic &&
-                systemSpeed >= fractureImpactSpeedConfig.Value &&
+                impactSpeed >= fractureImpactSpeedConfig.Value &&
                 struckBrick == null &&
                 isStaticSurface &&
                 !IsLikelyUnitCollider(collision.collider))
             {
-                FractureBrick(brick, impactPoint, systemSpeed);
+                FractureBrick(brick, contactPoint, impactSpeed);
                 return;
             }
 
             // Logged at most once per second, and only for contacts of 8 m/s or more.
-            if (systemSpeed >= 8f && Time.time - lastUnknownImpactLogTime > 1f)
+            if (impactSpeed >= 8f && Time.time - lastUnknownImpactLogTime > 1f)
             {
                 lastUnknownImpactLogTime = Time.time;
                 Logger.LogInfo(
                     "Unclassified high-speed brick collision: object='" +
                     collision.collider.name +
-                    "', speed=" + systemSpeed.ToString("0.0") +
+                    "', speed=" + impactSpeed.ToString("0.0") +
                     ", attachedBody=" + (collision.collider.attachedRigidbody != null) + ".");
             }
         }
@@ -2805,16 +2802,16 @@ namespace PhysicsCastleBuilder
             if (brick == null || other == null) return;
 
             Rigidbody otherBody = other.attachedRigidbody;
-            float systemSpeed = otherBody != null ? otherBody.velocity.magnitude : 0f;
+            float impactSpeed = otherBody != null ? otherBody.velocity.magnitude : 0f;
             Vector3 contactPoint = other.ClosestPoint(brick.transform.position);
             if (IsLikelyExplosiveProjectile(other))
             {
-                ApplyExplosiveBreach(brick, other, systemSpeed, contactPoint);
+                ApplyExplosiveBreach(brick, other, impactSpeed, contactPoint);
                 return;
             }
 
-            if (systemSpeed < 2.5f || !IsLikelySiegeProjectile(other, systemSpeed)) return;
-            ApplyProjectileBreach(brick, systemSpeed, contactPoint);
+            if (impactSpeed < 2.5f || !IsLikelySiegeProjectile(other, impactSpeed)) return;
+            ApplyProjectileBreach(brick, impactSpeed, contactPoint);
         }
 
         /// <summary>
@@ -2828,14 +2825,14 @@ namespace PhysicsCastleBuilder
             bool explosiveName = false;
             for (Transform t = collider.transform; t != null; t = t.parent)
             {
-                string lowerName = (t.name ?? string.Empty);
-                if (lowerName.IndexOf("bomb", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    lowerName.IndexOf("grenade", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    lowerName.IndexOf("dynamite", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    lowerName.IndexOf("tnt", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    lowerName.IndexOf("explosive", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    lowerName.IndexOf("firework", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    lowerName.IndexOf("rocket", StringComparison.OrdinalIgnoreCase) >= 0)
+                string name = t.name ?? string.Empty;
+                if (name.IndexOf("bomb", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    name.IndexOf("grenade", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    name.IndexOf("dynamite", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    name.IndexOf("tnt", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    name.IndexOf("explosive", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    name.IndexOf("firework", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    name.IndexOf("rocket", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     explosiveName = true;
                     break;
@@ -2964,10 +2961,10 @@ namespace PhysicsCastleBuilder
                 BuilderBrick brick = explosionBrickCandidates[i];
                 if (brick == null) continue;
                 Vector3 delta = brick.transform.position - impactPoint;
-                float distance = delta.sqrMagnitude;
+                float distanceSquared = delta.sqrMagnitude;
                 // The sphere overlap includes colliders that merely touch the sphere. Bricks whose
                 // centre lies outside the radius are skipped, except the direct hit.
-                if (brick != directHit && distance > radiusSquared) continue;
+                if (brick != directHit && distanceSquared > radiusSquared) continue;
                 BuilderStructure owner = brick.Structure;
                 if (owner != null) explosionAffectedStructures.Add(owner);
 
@@ -2977,8 +2974,8 @@ namespace PhysicsCastleBuilder
                 // 0.35.
                 if (fracturedCount < 3)
                 {
-                    float normalizedDistance = Mathf.Sqrt(distance);
-                    float closeness = Mathf.Clamp01(1f - normalizedDistance / Mathf.Max(0.01f, blastRadius) * 0.65f);
+                    float distance = Mathf.Sqrt(distanceSquared);
+                    float closeness = Mathf.Clamp01(1f - distance / Mathf.Max(0.01f, blastRadius) * 0.65f);
                     float brickSpeed = Mathf.Clamp(maximumBlast * closeness, 3f, 14f);
                     // Defer per-brick support graph traversal and transform sync
                     // until after the whole explosion has been processed, then
@@ -2996,8 +2993,8 @@ namespace PhysicsCastleBuilder
                     brick.SetDynamic(true);
                     if (delta.sqrMagnitude < 0.0001f) delta = Vector3.up;
                     Vector3 impulseDirection = (delta.normalized + Vector3.up * 0.25f).normalized;
-                    float normalizedDistance = Mathf.Sqrt(distance);
-                    float falloff = 1f - Mathf.Clamp01(normalizedDistance / Mathf.Max(0.01f, blastRadius));
+                    float distance = Mathf.Sqrt(distanceSquared);
+                    float falloff = 1f - Mathf.Clamp01(distance / Mathf.Max(0.01f, blastRadius));
                     float supportingImpulse = Mathf.Lerp(2f, 8f, falloff);
                     body.AddForce(impulseDirection * supportingImpulse, ForceMode.Impulse);
                     kickedCount++;
