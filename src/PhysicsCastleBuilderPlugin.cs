@@ -2438,8 +2438,8 @@ namespace PhysicsCastleBuilder
             if (cameraForRay == null) return null;
 
             Ray ray = cameraForRay.ScreenPointToRay(Input.mousePosition);
-            // -5 is 0xFFFFFFFB: every bit except bit 2, Unity's built-in Ignore Raycast layer.
-            int anyLayerMask = -5; // Every layer except Ignore Raycast.
+            // DefaultRaycastLayers holds every bit except bit 2, Unity's built-in Ignore Raycast layer.
+            int anyLayerMask = Physics.DefaultRaycastLayers; // Every layer except Ignore Raycast.
             RaycastHit[] hits = Physics.RaycastAll(
                 ray, placementDistanceConfig.Value, anyLayerMask, QueryTriggerInteraction.Ignore);
             Array.Sort(hits, delegate(RaycastHit a, RaycastHit b)
@@ -2464,7 +2464,7 @@ namespace PhysicsCastleBuilder
             if (cameraForRay == null) return null;
 
             Ray ray = cameraForRay.ScreenPointToRay(Input.mousePosition);
-            int anyLayerMask = -5; // Every layer except Ignore Raycast, including our construction layer.
+            int anyLayerMask = Physics.DefaultRaycastLayers; // Every layer except Ignore Raycast, including our construction layer.
 
             RaycastHit[] hits = Physics.RaycastAll(ray, placementDistanceConfig.Value, anyLayerMask, QueryTriggerInteraction.Ignore);
             Array.Sort(hits, delegate(RaycastHit a, RaycastHit b)

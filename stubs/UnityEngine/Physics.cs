@@ -216,6 +216,8 @@ namespace UnityEngine
     public static class Physics
     {
         public const int AllLayers = ~0;
+        /// <summary>Every layer but 2, Ignore Raycast.</summary>
+        public const int DefaultRaycastLayers = ~(1 << 2);
         private static readonly bool[] ignoredLayerPairs = new bool[32 * 32];
 
         public static float defaultContactOffset { get { return 0.01f; } }
